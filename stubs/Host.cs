@@ -38,23 +38,20 @@ namespace FLEXYGO.Data
         public DataTable DataTable(string sql, params object[] values)
         {
             using (var connection = new SqliteConnection(connectionString))
-            using (var adapter = new SqliteDataAdapter(sql, connection))
+            using (var adapter = new SqliteDataAdapter(Command(connection, sql, values)))
             {
-                for (int i = 0; i < values.Length; i++) adapter.SelectCommand.Parameters.AddWithValue("@p" + i, values[i]);
-
                 var table = new DataTable();
                 adapter.Fill(table);
                 return table;
             }
         }
 
-        public void ExecuteSql(string sql)
+        public void ExecuteSql(string sql, params object[] values)
         {
             using (var connection = new SqliteConnection(connectionString))
-            using (var command = new SqliteCommand(sql, connection))
             {
                 connection.Open();
-                command.ExecuteNonQuery();
+                Command(connection, sql, values).ExecuteNonQuery();
             }
         }
 
@@ -65,6 +62,14 @@ namespace FLEXYGO.Data
         {
             var table = DataTable(sql, values);
             return table.Rows.Count == 0 ? null : table.Rows[0][0];
+        }
+
+        // Values are bound in order as @p0, @p1, ...
+        private static SqliteCommand Command(SqliteConnection connection, string sql, object[] values)
+        {
+            var command = new SqliteCommand(sql, connection);
+            for (int i = 0; i < values.Length; i++) command.Parameters.AddWithValue("@p" + i, values[i]);
+            return command;
         }
     }
 }
