@@ -99,7 +99,7 @@ public class FaceRecognitionTests
         var group = KnownStaffAndGroup();
         var Ret = Helper();
 
-        FaceRecognition.FindFacesB64(null, "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(Helper().ConfToken.MapPath(group))), "staff", 0.6, null, ref Ret);
+        FaceRecognition.FindFacesB64(null, "data:image/png;base64," + Convert.ToBase64String(File.ReadAllBytes(Path.Combine(root, "photos", "group.png"))), "staff", 0.6, null, ref Ret);
 
         var faces = Faces(Ret);
         Assert.Equal(new[] { "ana", "ben", null }, MostPosible(faces));
