@@ -140,8 +140,7 @@ namespace flxFaceRecognition
             {
                 using (var detector = FaceRecognitionDotNet.FaceRecognition.Create(models))
                 {
-                    FaceRecognitionDotNet.Image unknownImage = FaceRecognitionDotNet.FaceRecognition.LoadImageFile(file);
-
+                    using (FaceRecognitionDotNet.Image unknownImage = FaceRecognitionDotNet.FaceRecognition.LoadImageFile(file))
                     using (var ms = new System.IO.MemoryStream())
                     {
                         var bf = new BinaryFormatter();
@@ -153,6 +152,7 @@ namespace flxFaceRecognition
                         if (unknownEncodings.Count() == 0) throw new ArgumentException("Can't find any face in this picture");
 
                         bf.Serialize(ms, unknownEncodings.ElementAtOrDefault(0).GetRawEncoding());
+                        foreach (var unknownEncoding in unknownEncodings) unknownEncoding.Dispose();
 
                         return Convert.ToBase64String(ms.ToArray());
                     }
@@ -222,9 +222,8 @@ namespace flxFaceRecognition
 
                     using (var ms = new System.IO.MemoryStream(Image))
                     {
-                        var bt = new Bitmap(ms);
-
-                        unknownImage = FaceRecognitionDotNet.FaceRecognition.LoadImage(bt);
+                        using (var bt = new Bitmap(ms))
+                            unknownImage = FaceRecognitionDotNet.FaceRecognition.LoadImage(bt);
                     }
                 }
                 else
@@ -261,9 +260,13 @@ namespace flxFaceRecognition
                         for (int c = 0, loopTo = fD.Count() - 1; c <= loopTo; c++)
                             if (fD.ElementAtOrDefault(c) <= tolerance) arrFaces[cFace].RelatedObjects.Add(new RelatedObject(faceEncodings[c], fD.ElementAtOrDefault(c)));
 
+                        unknownEncoding.Dispose();
+
                         cFace += 1;
                     }
                 }
+
+                unknownImage.Dispose();
 
             }
 

@@ -12,12 +12,14 @@ namespace FaceRecognitionDotNet
 
     public enum PredictorModel { Small }
 
-    public class Image
+    public class Image : IDisposable
     {
         // Brightness of each pixel, from 0 (black) to 1 (white), as [x, y].
         internal readonly double[,] Brightness;
 
         internal Image(double[,] brightness) => Brightness = brightness;
+
+        public void Dispose() { }
     }
 
     public class Location
@@ -25,13 +27,15 @@ namespace FaceRecognitionDotNet
         public int Left, Top, Right, Bottom;
     }
 
-    public class FaceEncoding
+    public class FaceEncoding : IDisposable
     {
         private readonly double[] encoding;
 
         internal FaceEncoding(double[] encoding) => this.encoding = encoding;
 
         public double[] GetRawEncoding() => (double[])encoding.Clone();
+
+        public void Dispose() { }
     }
 
     public class FaceRecognition : IDisposable
