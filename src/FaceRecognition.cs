@@ -39,10 +39,8 @@ namespace flxFaceRecognition
 
             catch (Exception ex)
             {
-                var exception = ex;
-
                 Ret.Success = false;
-                Ret.LastException = exception;
+                Ret.LastException = ex;
             }
 
             return Ret.Success;
@@ -65,10 +63,8 @@ namespace flxFaceRecognition
 
             catch (Exception ex)
             {
-                var exception = ex;
-
                 Ret.Success = false;
-                Ret.LastException = exception;
+                Ret.LastException = ex;
             }
 
             return Ret.Success;
@@ -108,10 +104,8 @@ namespace flxFaceRecognition
                         }
                         catch (Exception ex)
                         {
-                            var exception = ex;
-
                             Ret.WarningMessage = "Some pictures has encoding errors";
-                            dmConfig.ExecuteSql(string.Format("Update Objects_Images_Recognition set LastError='{0}' Where ImageId='{1}'", sqlEscape(exception.Message), sqlEscape(drImage["ImageId"])));
+                            dmConfig.ExecuteSql(string.Format("Update Objects_Images_Recognition set LastError='{0}' Where ImageId='{1}'", sqlEscape(ex.Message), sqlEscape(drImage["ImageId"])));
                         }
 
                     }
@@ -121,10 +115,8 @@ namespace flxFaceRecognition
             }
             catch (Exception ex)
             {
-                var exception = ex;
-
                 Ret.Success = false;
-                Ret.LastException = exception;
+                Ret.LastException = ex;
             }
 
             return Ret.Success;
