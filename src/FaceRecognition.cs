@@ -247,7 +247,7 @@ namespace flxFaceRecognition
                         // The index c in the distance list is the same as the index in
                         // faceEncodings, because knownFaceEncoding was built from faceEncodings in
                         // the same order. Only references at or under the tolerance are attached.
-                        for (int c = 0, loopTo = fD.Count() - 1; c <= loopTo; c++)
+                        for (int c = 0; c < fD.Count(); c++)
                             if (fD.ElementAtOrDefault(c) <= tolerance) arrFaces[cFace].RelatedObjects.Add(new RelatedObject(faceEncodings[c], fD.ElementAtOrDefault(c)));
 
                         unknownEncoding.Dispose();
