@@ -358,8 +358,6 @@ namespace flxFaceRecognition
 
         public class ObjectsData : List<ObjectData>
         {
-            public ObjectsData() : base() { }
-
             /// <summary>
             /// Keeps the list order, which checkPicture relies on to map distances back to objects.
             /// </summary>
